@@ -116,7 +116,10 @@ namespace CallaFen.Business
             StopEvent.WaitOne();
 
             LogManager.DisplayInfoMessage("Waiting for disconnection of client");
-            _pipeServer.WaitForPipeDrain();
+            if (OperatingSystem.IsWindows())
+            {
+                _pipeServer.WaitForPipeDrain();
+            }
 
             _writer.Close();
 

@@ -7,7 +7,7 @@ using MPSDK.Tools;
 using CallaFen.Business.Enums;
 using CallaFen.Business.Interfaces;
 using CallaFen.Business.SpyObjects.SpyObjects;
-using CHexTools = MPModel.Conversions.CHexTools;
+using CHexTools = AlroLix.Conversions.CHexTools;
 
 namespace CallaFen.Business.SpyObjects
 {
