@@ -95,7 +95,7 @@ namespace CallaFen
             {
                 downloader = isUsb
                     ? new MidaDexUsbDownloader(args[0], args[1], args[2])
-                    : (IMidaDexDownloader)new MidaDexTcpDownloader(address, port, args[2]);
+                    : new MidaDexTcpDownloader(address, port, args[2]);
             }
             catch (ArgumentException)
             {
