@@ -6,7 +6,6 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -26,6 +25,7 @@ namespace CallaFen.Tests
             listener.Stop();
             var pipeName = NewPipeName();
             var logFile = Path.GetTempFileName();
+            var trace = Trace.Device();
 
             var main = Task.Run(() => Program.Main(new[] { "127.0.0.1", port.ToString(), pipeName, "remote", "Full", logFile, "true" }));
             var manager = ReadPipe(pipeName);
@@ -44,14 +44,14 @@ namespace CallaFen.Tests
 
             using (device)
             {
-                device.GetStream().Write(Trace.Device());
+                device.GetStream().Write(trace);
             }
 
             Assert.Equal(0, await main);
             Trace.AssertPiped(await manager);
             Assert.Contains("TCP Server listening at 127.0.0.1:" + port, File.ReadAllText(logFile));
             var dump = Directory.GetFiles(AppContext.BaseDirectory, "Listener[*].log").Max();
-            Assert.Equal(Trace.Device(), File.ReadAllBytes(dump));
+            Assert.Equal(trace, File.ReadAllBytes(dump));
         }
 
         [Fact]
