@@ -34,7 +34,10 @@ namespace CallaFen.Business
             {
                 String msgToDisplay = String.Format("{0}\t[{1}] : {2}", DateTime.UtcNow, GetShortName(severity), message);
                 Console.WriteLine(msgToDisplay);
-                Messages.Add(msgToDisplay);
+                lock (Messages)
+                {
+                    Messages.Add(msgToDisplay);
+                }
             }
         }
 
@@ -79,7 +82,10 @@ namespace CallaFen.Business
             {
                 using (var writer = new StreamWriter(LogFile.FullName, false, Encoding.ASCII))
                 {
-                    Messages.ForEach(writer.WriteLine);
+                    lock (Messages)
+                    {
+                        Messages.ForEach(writer.WriteLine);
+                    }
                 }
             }
         }

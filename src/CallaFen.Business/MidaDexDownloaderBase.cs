@@ -114,6 +114,7 @@ namespace CallaFen.Business
             LogManager.DisplayInfoMessage("Stopping server");
           
             StopEvent.WaitOne();
+            _manageBufferTask.Wait();
 
             LogManager.DisplayInfoMessage("Waiting for disconnection of client");
             if (OperatingSystem.IsWindows())
@@ -136,138 +137,148 @@ namespace CallaFen.Business
         [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "Too complicate to split")]
         private void ManageBuffer()
         {
-            var remain = new Byte[] { };
-
-            LogManager.DisplayInfoMessage("Start to manage buffer");
-            Boolean endOfFile = false;
-            do
+            try
             {
-                lock (Lock)
-                {
-                    IsManagerWaiting = true;
-                }
+                var remain = new Byte[] { };
 
-                var wait = false;
-                if (NoMoreDataSentByTheDevice == false)
+                LogManager.DisplayInfoMessage("Start to manage buffer");
+                Boolean endOfFile = false;
+                do
                 {
                     lock (Lock)
                     {
-                        wait = NoMoreDataSentByTheDevice == false;
+                        IsManagerWaiting = true;
                     }
-                }
 
-                if (wait)
-                {
-                    this.SynchroEventRstManagerWaitsDownloader.WaitOne(500);
-                }
-
-                lock (Lock)
-                {
-                    IsManagerWaiting = false;
-                }
-
-                LinkStream.Flush();
-
-                // Reads the whole stream
-                var readDataBuffer = new byte[LinkStream.Length + remain.Length];
-                Buffer.BlockCopy(remain, 0, readDataBuffer, 0, remain.Length);
-
-                LinkStream.Position = 0;
-                var availableBytesCount = LinkStream.Read(readDataBuffer, remain.Length, (int)LinkStream.Length);
-
-                DumpManager.LogManager(readDataBuffer, remain.Length, availableBytesCount);
-                this.LinkStream.SetLength(0);
-
-                this.SynchroEventRstDownloaderWaitsManager.Set();
-
-                // Parses the buffer
-                remain = new Byte[] { };
-                var index = 0;
-                var remainingBytes = readDataBuffer.Length;
-
-                while (remainingBytes > 0)
-                {
-                    if (remainingBytes >= IntSize * 2)
+                    var wait = false;
+                    if (NoMoreDataSentByTheDevice == false)
                     {
-                        Action perform = null;
-
-                        var type = GetNextInt32(readDataBuffer, index);
-
-                        if (type != 0 && !Enum.IsDefined(typeof(ESpyDataType), type))
+                        lock (Lock)
                         {
-                            LogManager.DisplayWarningMessage("Type '{0}' is not a valid Spy data type.", type);
+                            wait = NoMoreDataSentByTheDevice == false;
                         }
+                    }
 
-                        var size = GetNextInt32(readDataBuffer, index + IntSize);
+                    if (wait)
+                    {
+                        this.SynchroEventRstManagerWaitsDownloader.WaitOne(500);
+                    }
 
-                        LogManager.DisplayInfoMessage("Type : {0}", type);
-                        LogManager.DisplayInfoMessage("Size : {0}", size);
+                    lock (Lock)
+                    {
+                        IsManagerWaiting = false;
+                    }
 
-                        if (remainingBytes - IntSize * 2 >= size)
+                    LinkStream.Flush();
+
+                    // Reads the whole stream
+                    var readDataBuffer = new byte[LinkStream.Length + remain.Length];
+                    Buffer.BlockCopy(remain, 0, readDataBuffer, 0, remain.Length);
+
+                    LinkStream.Position = 0;
+                    var availableBytesCount = LinkStream.Read(readDataBuffer, remain.Length, (int)LinkStream.Length);
+
+                    DumpManager.LogManager(readDataBuffer, remain.Length, availableBytesCount);
+                    this.LinkStream.SetLength(0);
+
+                    this.SynchroEventRstDownloaderWaitsManager.Set();
+
+                    // Parses the buffer
+                    remain = new Byte[] { };
+                    var index = 0;
+                    var remainingBytes = readDataBuffer.Length;
+
+                    while (remainingBytes > 0)
+                    {
+                        if (remainingBytes >= IntSize * 2)
                         {
-                            // Remove 2 Int32 previously read
-                            remainingBytes -= IntSize * 2;
-                            index += IntSize * 2;
+                            Action perform = null;
 
-                            byte[] value;
-                            // Little extra checking
-                            if (size > 0)
-                            {
-                                value = new byte[size];
-                                Buffer.BlockCopy(readDataBuffer, index, value, 0, size);
+                            var type = GetNextInt32(readDataBuffer, index);
 
-                                index += size;
-                                remainingBytes -= size;
-                            }
-                            else
+                            if (type != 0 && !Enum.IsDefined(typeof(ESpyDataType), type))
                             {
-                                value = new byte[] { };
+                                LogManager.DisplayWarningMessage("Type '{0}' is not a valid Spy data type.", type);
                             }
 
-                            var spyData = new SpyData(type, size, value);
+                            var size = GetNextInt32(readDataBuffer, index + IntSize);
 
-                            var record = GetSpyRecord(spyData, CallbackFunction);
-                            if (TypesToSendDirectly.Contains(record.Data.Type))
+                            LogManager.DisplayInfoMessage("Type : {0}", type);
+                            LogManager.DisplayInfoMessage("Size : {0}", size);
+
+                            if (remainingBytes - IntSize * 2 >= size)
                             {
-                                LogManager.DisplayInfoMessage("Sending Data Type {0}", spyData.Type);
-                                perform = () => record.Write(_writer, CallbackFunction);
+                                // Remove 2 Int32 previously read
+                                remainingBytes -= IntSize * 2;
+                                index += IntSize * 2;
 
-                                if (!TaskFactoryHelper.StartNew(perform).Wait(1000))
+                                byte[] value;
+                                // Little extra checking
+                                if (size > 0)
                                 {
-                                    throw new TimeoutException();
+                                    value = new byte[size];
+                                    Buffer.BlockCopy(readDataBuffer, index, value, 0, size);
+
+                                    index += size;
+                                    remainingBytes -= size;
+                                }
+                                else
+                                {
+                                    value = new byte[] { };
                                 }
 
-                                LogManager.DisplayInfoMessage("Data Type: {0} sent", spyData.Type);
-                            }
-                            else
-                            {
-                                if (_recordsBuffer.Count >= RecordsBufferSize)
+                                var spyData = new SpyData(type, size, value);
+
+                                var record = GetSpyRecord(spyData, CallbackFunction);
+                                if (TypesToSendDirectly.Contains(record.Data.Type))
                                 {
                                     FlushBuffer();
+                                LogManager.DisplayInfoMessage("Sending Data Type {0}", spyData.Type);
+                                    perform = () => record.Write(_writer, CallbackFunction);
+
+                                    if (!TaskFactoryHelper.StartNew(perform).Wait(1000))
+                                    {
+                                        throw new TimeoutException();
+                                    }
+
+                                    LogManager.DisplayInfoMessage("Data Type: {0} sent", spyData.Type);
+                                }
+                                else
+                                {
+                                    if (_recordsBuffer.Count >= RecordsBufferSize)
+                                    {
+                                        FlushBuffer();
+                                    }
+
+                                    _recordsBuffer.Add(record);
                                 }
 
-                                _recordsBuffer.Add(record);
-                            }
-
-                            LogManager.DisplayInfoMessage("Remaining Bytes : {0}", remainingBytes);
-                            LogManager.DisplayInfoMessage("Current Index : {0}", index);
-                            LogManager.DisplayInfoMessage("Sum : {0}", (index + remainingBytes));
-                            LogManager.DisplayInfoMessage("Total Length : {0}", readDataBuffer.Length);
+                                LogManager.DisplayInfoMessage("Remaining Bytes : {0}", remainingBytes);
+                                LogManager.DisplayInfoMessage("Current Index : {0}", index);
+                                LogManager.DisplayInfoMessage("Sum : {0}", (index + remainingBytes));
+                                LogManager.DisplayInfoMessage("Total Length : {0}", readDataBuffer.Length);
                         
-                            if (spyData.Type == ESpyDataType.EndOfFile)
-                            {
-                                FlushBuffer();
-                                LogManager.DisplayInfoMessage("EOF");
-                                endOfFile = true;
-                                break;
+                                if (spyData.Type == ESpyDataType.EndOfFile)
+                                {
+                                    FlushBuffer();
+                                    LogManager.DisplayInfoMessage("EOF");
+                                    endOfFile = true;
+                                    break;
+                                }
+
+                                continue;
                             }
 
-                            continue;
-                        }
+                            if (!wait)
+                            {
+                                LogManager.DisplayErrorMessage("Shouldn't happen :-(");
+                            }
 
-                        if (!wait)
-                        {
-                            LogManager.DisplayErrorMessage("Shouldn't happen :-(");
+                            remain = new Byte[readDataBuffer.Length - index];
+                            Buffer.BlockCopy(readDataBuffer, index, remain, 0, readDataBuffer.Length - index);
+
+                            // Not enough remaining data
+                            break;
                         }
 
                         remain = new Byte[readDataBuffer.Length - index];
@@ -276,17 +287,13 @@ namespace CallaFen.Business
                         // Not enough remaining data
                         break;
                     }
-
-                    remain = new Byte[readDataBuffer.Length - index];
-                    Buffer.BlockCopy(readDataBuffer, index, remain, 0, readDataBuffer.Length - index);
-
-                    // Not enough remaining data
-                    break;
                 }
+                while (endOfFile == false);
             }
-            while (endOfFile == false);
-
-            this.StopEvent.Set();
+            finally
+            {
+                this.StopEvent.Set();
+            }
         }
 
         private void FlushBuffer()

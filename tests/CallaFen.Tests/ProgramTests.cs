@@ -1,6 +1,7 @@
 using CallaFen.Business;
 using CallaFen.Business.Enums;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -68,6 +69,43 @@ namespace CallaFen.Tests
             Trace.AssertPiped(await manager);
         }
 
+        [Fact]
+        public async Task Main_PipesEachEventAfterItsOwnHeader()
+        {
+            // A device that starts its trace again: header, events, header, events, end of file
+            var devices = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(devices, "SN0003"), Trace.Device()[..168].Concat(Trace.Device()).ToArray());
+            Environment.SetEnvironmentVariable("USB_DEVICES_DIR", devices);
+            var pipeName = NewPipeName();
+
+            var manager = ReadPipe(pipeName);
+
+            Assert.Equal(0, Program.Main(new[] { "USB:SN0003", "USB:102", pipeName, "remote" }));
+            var piped = await manager;
+            var types = new List<byte>();
+            for (var index = 0; index < piped.Length; index += 5 + BitConverter.ToInt32(piped, index + 1))
+            {
+                types.Add(piped[index]);
+            }
+
+            Assert.Equal(new byte[] { 2, 3, 2, 3, 1 }, types);
+        }
+
+        [Fact]
+        public async Task Main_ExitsBeforeTheEndOfTheDownloadWhenARecordCannotBeRead()
+        {
+            // Device()'s events and end of file, without the header that the events need
+            var devices = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(devices, "SN0002"), Trace.Device()[136..]);
+            Environment.SetEnvironmentVariable("USB_DEVICES_DIR", devices);
+            var pipeName = NewPipeName();
+
+            var manager = ReadPipe(pipeName);
+
+            var main = Task.Run(() => Program.Main(new[] { "USB:SN0002", "USB:102", pipeName, "remote" }));
+            Assert.Equal((int)SpyExitCode.ExitBeforeEndOfDownload, await main.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+
         [Theory]
         [InlineData(SpyExitCode.InvalidParametersCount, "127.0.0.1", "0", "pipe")]
         [InlineData(SpyExitCode.InvalidIpAddress, "not-an-address", "0", "pipe", "remote")]
@@ -108,6 +146,21 @@ namespace CallaFen.Tests
             var kept = levels.SelectMany(level => new[] { "[INF] : info ", "[WRN] : warning ", "[ERR] : error " }.Select(message => message + level))
                 .Where(message => log.Any(line => line.EndsWith(message)));
             Assert.Equal(new[] { "[INF] : info Full", "[WRN] : warning Full", "[ERR] : error Full", "[WRN] : warning Compact", "[ERR] : error Compact", "[ERR] : error ExceptionMessageOnly" }, kept);
+        }
+
+        [Fact]
+        public void LogManager_KeepsEveryMessageLoggedFromSeveralThreads()
+        {
+            LogManager.Level = LogLevel.Full;
+            LogManager.LogFile = new FileInfo(Path.GetTempFileName());
+
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Null);
+            Parallel.For(0, 100000, i => LogManager.DisplayInfoMessage("thread message {0}", i));
+            Console.SetOut(console);
+            LogManager.SaveMessages();
+
+            Assert.Equal(100000, File.ReadLines(LogManager.LogFile.FullName).Count(line => line.Contains("[INF] : thread message ")));
         }
 
         private static string NewPipeName()
