@@ -233,7 +233,7 @@ namespace CallaFen.Business
                                 if (TypesToSendDirectly.Contains(record.Data.Type))
                                 {
                                     FlushBuffer();
-                                LogManager.DisplayInfoMessage("Sending Data Type {0}", spyData.Type);
+                                    LogManager.DisplayInfoMessage("Sending Data Type {0}", spyData.Type);
                                     perform = () => record.Write(_writer, CallbackFunction);
 
                                     if (!TaskFactoryHelper.StartNew(perform).Wait(1000))
