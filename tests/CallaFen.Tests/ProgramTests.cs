@@ -1,7 +1,6 @@
 using CallaFen.Business;
 using CallaFen.Business.Enums;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -58,9 +57,7 @@ namespace CallaFen.Tests
         [Fact]
         public async Task Main_DownloadsATraceFromAUsbCouplerIntoThePipe()
         {
-            var devices = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllBytes(Path.Combine(devices, "SN0001"), Trace.Device());
-            Environment.SetEnvironmentVariable("USB_DEVICES_DIR", devices);
+            PlugCoupler("SN0001", Trace.Device());
             var pipeName = NewPipeName();
 
             var manager = ReadPipe(pipeName);
@@ -73,31 +70,20 @@ namespace CallaFen.Tests
         public async Task Main_PipesEachEventAfterItsOwnHeader()
         {
             // A device that starts its trace again: header, events, header, events, end of file
-            var devices = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllBytes(Path.Combine(devices, "SN0003"), Trace.Device()[..168].Concat(Trace.Device()).ToArray());
-            Environment.SetEnvironmentVariable("USB_DEVICES_DIR", devices);
+            PlugCoupler("SN0003", Trace.Device()[..168].Concat(Trace.Device()).ToArray());
             var pipeName = NewPipeName();
 
             var manager = ReadPipe(pipeName);
 
             Assert.Equal(0, Program.Main(new[] { "USB:SN0003", "USB:102", pipeName, "remote" }));
-            var piped = await manager;
-            var types = new List<byte>();
-            for (var index = 0; index < piped.Length; index += 5 + BitConverter.ToInt32(piped, index + 1))
-            {
-                types.Add(piped[index]);
-            }
-
-            Assert.Equal(new byte[] { 2, 3, 2, 3, 1 }, types);
+            Assert.Equal(new byte[] { 2, 3, 2, 3, 1 }, Trace.Records(await manager).Select(record => record.Type));
         }
 
         [Fact]
         public async Task Main_ExitsBeforeTheEndOfTheDownloadWhenARecordCannotBeRead()
         {
             // Device()'s events and end of file, without the header that the events need
-            var devices = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllBytes(Path.Combine(devices, "SN0002"), Trace.Device()[136..]);
-            Environment.SetEnvironmentVariable("USB_DEVICES_DIR", devices);
+            PlugCoupler("SN0002", Trace.Device()[136..]);
             var pipeName = NewPipeName();
 
             var manager = ReadPipe(pipeName);
@@ -161,6 +147,16 @@ namespace CallaFen.Tests
             LogManager.SaveMessages();
 
             Assert.Equal(100000, File.ReadLines(LogManager.LogFile.FullName).Count(line => line.Contains("[INF] : thread message ")));
+        }
+
+        /// <summary>
+        /// Plugs in a stand-in coupler that sends the trace.
+        /// </summary>
+        private static void PlugCoupler(string serialNumber, byte[] trace)
+        {
+            var devices = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(devices, serialNumber), trace);
+            Environment.SetEnvironmentVariable("USB_DEVICES_DIR", devices);
         }
 
         private static string NewPipeName()

@@ -51,18 +51,27 @@ namespace CallaFen.Tests
         /// </summary>
         public static void AssertPiped(byte[] piped)
         {
-            var records = new List<(byte Type, byte[] Payload)>();
-            for (var index = 0; index < piped.Length; index += 5 + records[^1].Payload.Length)
-            {
-                records.Add((piped[index], piped.AsSpan(index + 5, BitConverter.ToInt32(piped, index + 1)).ToArray()));
-            }
-
+            var records = Records(piped);
             Assert.Equal(new byte[] { 2, 3, 1 }, records.Select(r => r.Type));
             Assert.Equal(128, records[0].Payload.Length);
             Assert.Equal("MPCSII", Encoding.ASCII.GetString(records[0].Payload, 0, 6));
             Assert.Equal(5, BitConverter.ToUInt16(records[0].Payload, 6));
             Assert.Equal(Events.SelectMany(BitConverter.GetBytes), records[1].Payload);
             Assert.Empty(records[2].Payload);
+        }
+
+        /// <summary>
+        /// The records in what the pipe carried: one byte of type, a little-endian size, the payload.
+        /// </summary>
+        public static List<(byte Type, byte[] Payload)> Records(byte[] piped)
+        {
+            var records = new List<(byte Type, byte[] Payload)>();
+            for (var index = 0; index < piped.Length; index += 5 + records[^1].Payload.Length)
+            {
+                records.Add((piped[index], piped.AsSpan(index + 5, BitConverter.ToInt32(piped, index + 1)).ToArray()));
+            }
+
+            return records;
         }
     }
 }
