@@ -37,7 +37,7 @@ namespace CallaFen.Business
 
         #region Methods
 
-        private static void WriteToFile(FileInfo listenerFileInfo, Byte[] buffer, Int32 offset, Int32 count)
+        private static void WriteToFile(FileInfo fileInfo, Byte[] buffer, Int32 offset, Int32 count)
         {
             lock (Lock)
             {
@@ -47,7 +47,7 @@ namespace CallaFen.Business
                     var newBuffer = new Byte[count];
                     Buffer.BlockCopy(buffer, offset, newBuffer, 0, count);
 
-                    using (var stream = listenerFileInfo.Open(FileMode.Append, FileAccess.Write))
+                    using (var stream = fileInfo.Open(FileMode.Append, FileAccess.Write))
                     {
                         stream.Write(newBuffer, 0, newBuffer.Length);
                     }

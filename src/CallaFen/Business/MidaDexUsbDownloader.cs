@@ -22,10 +22,10 @@ namespace CallaFen.Business
 
         #region Constructors
 
-        public MidaDexUsbDownloader(string usbSerialNumber, string usbPortName, string pipeName) : base(pipeName)
+        public MidaDexUsbDownloader(string usbSerialNumber, string usbAddress, string pipeName) : base(pipeName)
         {
             _usbSerialNumber = usbSerialNumber.Replace("USB:", string.Empty);
-            _usbAddress = usbPortName;
+            _usbAddress = usbAddress;
         }
 
         #endregion
@@ -41,11 +41,11 @@ namespace CallaFen.Business
             LogManager.DisplayInfoMessage("{0} USB devices found", usbDevices.Count);
             LogManager.DisplayInfoMessage("Searching for a device with S/N {0}", _usbSerialNumber);
 
-            var playAddresses = _usbAddress.Replace("USB:", string.Empty);
+            var endpointAddress = _usbAddress.Replace("USB:", string.Empty);
 
             byte endpointNumber;
 
-            if (byte.TryParse(playAddresses, out endpointNumber) == false)
+            if (byte.TryParse(endpointAddress, out endpointNumber) == false)
             {
                 endpointNumber = 102;
             }
