@@ -14,7 +14,7 @@ namespace CallaFen.Business
 
         #endregion
 
-        #region Propeties
+        #region Properties
 
         public static FileInfo LogFile { get; set; }
 

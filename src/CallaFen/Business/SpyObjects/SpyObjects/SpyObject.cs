@@ -7,7 +7,6 @@ using CallaFen.Business.Interfaces;
 
 namespace CallaFen.Business.SpyObjects.SpyObjects
 {
-    #region ma_classes
     public abstract class SpyObject : IDisposable
     {
         protected SpyObject()
@@ -151,9 +150,7 @@ namespace CallaFen.Business.SpyObjects.SpyObjects
             writer.Write(newData);
         }
     }
-    #endregion
 
-    #region other_classorginal
     /// <summary>
     /// Enum permettant de connaître le format du fichier généré
     /// </summary>
@@ -291,5 +288,4 @@ namespace CallaFen.Business.SpyObjects.SpyObjects
             writer.Write(newData);
         }
     }
-    #endregion
 }
