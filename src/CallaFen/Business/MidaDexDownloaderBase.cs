@@ -192,8 +192,6 @@ namespace CallaFen.Business
                     {
                         if (remainingBytes >= IntSize * 2)
                         {
-                            Action perform = null;
-
                             var type = GetNextInt32(readDataBuffer, index);
 
                             if (type != 0 && !Enum.IsDefined(typeof(ESpyDataType), type))
@@ -234,9 +232,7 @@ namespace CallaFen.Business
                                 {
                                     FlushBuffer();
                                     LogManager.DisplayInfoMessage("Sending Data Type {0}", spyData.Type);
-                                    perform = () => record.Write(_writer, CallbackFunction);
-
-                                    if (!TaskFactoryHelper.StartNew(perform).Wait(1000))
+                                    if (!TaskFactoryHelper.StartNew(() => record.Write(_writer, CallbackFunction)).Wait(1000))
                                     {
                                         throw new TimeoutException();
                                     }

@@ -48,7 +48,6 @@ namespace CallaFen.Business.SpyObjects
         {
             _burstVoltageAlreadyReceived = false;
             _burstMeasureAlreadyReceived = false;
-            _burstVoltageAlreadyReceived = false;
 
             _total = new uint[HeaderNb];
             _events = new byte[HeaderNb][];
@@ -263,8 +262,7 @@ namespace CallaFen.Business.SpyObjects
 
         public byte[] SwapEvents(byte[] data, int eventsNumber, bool is64BitsFile)
         {
-            var newData = is64BitsFile ? SwapEvents64(data, eventsNumber) : SwapEvents32(data, eventsNumber);
-            return newData;
+            return is64BitsFile ? SwapEvents64(data, eventsNumber) : SwapEvents32(data, eventsNumber);
         }
 
         public CCharEvent[] GetChars(byte[] eventsSpied)
@@ -479,9 +477,7 @@ namespace CallaFen.Business.SpyObjects
 
         public string CopyString(byte[] bytes, int index, int count)
         {
-            string result;
-            result = System.Text.Encoding.ASCII.GetString(bytes, index, count);
-            return result;
+            return System.Text.Encoding.ASCII.GetString(bytes, index, count);
         }
 
         /// <summary>

@@ -75,8 +75,7 @@ namespace CallaFen.Business.SpyObjects.SpyObjects
 
         public bool Is64BitsFileFormat()
         {
-            var isMp500 = Header.id == EHeaderIdentifier.Mp500.GetName();
-            return isMp500;
+            return Header.id == EHeaderIdentifier.Mp500.GetName();
         }
 
         public override void Write(BinaryWriter writer, ISpyCallbackFunction function)
