@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using MPModel.Enums;
 using MPModel.Exceptions;
+using MPModel.Tools.ExtensionMethods;
 using MPSDK.Tools;
 using CallaFen.Business.Enums;
 using CallaFen.Business.Interfaces;
@@ -74,7 +75,7 @@ namespace CallaFen.Business.SpyObjects
             LastEventSpied = null;
             switch (dataType)
             {
-                case 1:
+                case (uint)ESpyDataType.EndOfFile:
                     try
                     {
                         #region End of file
@@ -92,18 +93,18 @@ namespace CallaFen.Business.SpyObjects
                         Console.WriteLine(ex.ToString());
                     }
                     break;
-                case 2: //We are reading a header part of an event
+                case (uint)ESpyDataType.Header: //We are reading a header part of an event
                     #region Headers
                     int headerIndex;
 				    switch (data[TraceTypeOffset])
                     {
-                        case 1:  //SPY EVENTS
+                        case (byte)ESpyHeaderType.SpyEvents:  //SPY EVENTS
                             headerIndex = SpyEventsLog;
                             break;
-                        case 2:  //CURRENT EVENTS
+                        case (byte)ESpyHeaderType.CurrentEvents:  //CURRENT EVENTS
 					        headerIndex = CurrentEventsLog;
                             break;
-				        case 3:  //VOLT EVENTS
+				        case (byte)ESpyHeaderType.VoltEvents:  //VOLT EVENTS
                             if (_burstVoltageAlreadyReceived)
 					        {
 						        headerIndex = VoltEventsLog2;
@@ -112,10 +113,10 @@ namespace CallaFen.Business.SpyObjects
 					        headerIndex = VoltEventsLog;
 					        _burstVoltageAlreadyReceived = true;
 					        break;
-                        case 4:  //CLOCK EVENTS
+                        case (byte)ESpyHeaderType.ClockEvents:  //CLOCK EVENTS
                             headerIndex = ClockEventsLog;
         					break;
-				        case 5:  //RF EVENTS
+				        case (byte)ESpyHeaderType.RfEvents:  //RF EVENTS
 					        headerIndex = RfEventsLog;
 					        break;
 				        default:
@@ -152,13 +153,13 @@ namespace CallaFen.Business.SpyObjects
                     // déterminé dans le header (4 pour les 32 bits et 2 pour les 16 bits)
                     switch (headerIndex)
                     {
-				        case 1:
-				        case 2:
-				        case 3:
-				        case 5:
+				        case CurrentEventsLog:
+				        case VoltEventsLog:
+				        case ClockEventsLog:
+				        case VoltEventsLog2:
 					        _events[headerIndex] = new byte[_headers[headerIndex].nevents * 4];
 					        break;
-				        case 4:
+				        case RfEventsLog:
 					        _events[headerIndex] = new byte[_headers[headerIndex].nevents * 2];
 					        break;
 				    }
@@ -166,10 +167,10 @@ namespace CallaFen.Business.SpyObjects
 				    _total[headerIndex] = 0;
                     #endregion
                     break;
-                case 3: //We are reading events of timestamp (both header are 32 bits)
+                case (uint)ESpyDataType.Event: //We are reading events of timestamp (both header are 32 bits)
                     #region events 32 bits
 
-                    var elements64Bits = _headers[SpyEventsLog].id == "MPCS";
+                    var elements64Bits = _headers[SpyEventsLog].id == EHeaderIdentifier.Mp500.GetName();
                     var eventsNumber = elements64Bits ? (int)size / 8 : (int)size / 4;
                     //CONTROL DU SWITCH DE FORMAT BIT POUR L'ENREGISTREMENT DES EVENT
                     _dataReady = _swap ? SwapEvents(data, eventsNumber, elements64Bits) : data;
@@ -184,16 +185,16 @@ namespace CallaFen.Business.SpyObjects
                     writer.Write(_dataReady);
                     #endregion
                     break;
-				case 5: //We are reading data of type event (less is not used below)
-				case 6: //We suppose data cannot be send in multiple chunks
-                case 8://Same as before
+				case (uint)ESpyDataType.Measure: //We are reading data of type event (less is not used below)
+				case (uint)ESpyDataType.VccMeasure: //We suppose data cannot be send in multiple chunks
+                case (uint)ESpyDataType.VccMeasure2://Same as before
                     #region events 16 bits
 				    switch (dataType)
                     {
-				        case 5:
+				        case (uint)ESpyDataType.Measure:
 					        headerIndex = CurrentEventsLog;
 					        break;
-				        case 6:
+				        case (uint)ESpyDataType.VccMeasure:
 					        headerIndex = VoltEventsLog;
 					        break;
 				        default:
@@ -236,7 +237,7 @@ namespace CallaFen.Business.SpyObjects
 				    }
                     #endregion
 				    break;
-				case 7: //We are reading data of type rf event (less is not used below)
+				case (uint)ESpyDataType.RfMeasure: //We are reading data of type rf event (less is not used below)
 					#region rf events 16 bits
 					headerIndex = RfEventsLog;
 					eventsNumber = (int)size / 2;	
@@ -270,7 +271,7 @@ namespace CallaFen.Business.SpyObjects
             if (eventsSpied != null)
             {
                 var dataCharsList = new List<CCharEvent>();
-                if (_headers.Length > 0 && _headers[0].id == "MPSM")
+                if (_headers.Length > 0 && _headers[SpyEventsLog].id == "MPSM")
                 {
                     for (var i = 0; i < eventsSpied.Length; i++)
                     {
@@ -491,7 +492,7 @@ namespace CallaFen.Business.SpyObjects
 		    headerToSwap.timebase = CHexTools.Swap(headerToSwap.timebase);
 		    headerToSwap.config =  CHexTools.Swap(headerToSwap.config);
 
-			if (headerToSwap.id == "MPCR")
+			if (headerToSwap.id == EHeaderIdentifier.Mp300Cr.GetName())
             {
                 var tmp = headerToSwap.msk1;
                 headerToSwap.msk1 = CHexTools.Swap(headerToSwap.msk2);

@@ -186,13 +186,13 @@ namespace CallaFen.Business.SpyObjects.SpyObjects
         public const int RFU_SIZE = 9;       //chaîne de bit
 
         #region H1
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 4)]
+        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = ID_SIZE)]
         public string id;
         public ushort endian;
         public ushort version;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 32)]
+        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = MACHINE_SIZE)]
         public string machine;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 32)]
+        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = MVERSION_SIZE)]
         public string mversion;
         public ushort timebase;   //in ns
         /*pas de place reservé dans le buffer à ce niveau*/
@@ -232,7 +232,7 @@ namespace CallaFen.Business.SpyObjects.SpyObjects
 
 		public uint BurstDelay;
 		
-		[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 9)]
+		[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = RFU_SIZE)]
         public byte[] rfu;	
 		#endregion
         #endregion
